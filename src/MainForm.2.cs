@@ -150,13 +150,13 @@ namespace TyranoTagScanner
             foreach (DataGridViewRow r in gridAssetIntelV28.Rows)
             {
                 if (r.IsNewRow) continue;
-                string p = Convert.ToString(r.Cells[2].Value);
+                string p = Convert.ToString(r.Cells[3].Value);
                 if (string.IsNullOrWhiteSpace(p)) continue;
                 string k = p.Replace("/", "\\").ToLowerInvariant();
                 if (k == key || (Path.GetFileName(k) == name))
                 {
                     int c = 0;
-                    int.TryParse(Convert.ToString(r.Cells[3].Value), out c);
+                    int.TryParse(Convert.ToString(r.Cells[4].Value), out c);
                     if (c > best) best = c;
                 }
             }

@@ -42,8 +42,8 @@ namespace TyranoTagScanner
 
                 string reportPath = Path.Combine(folder, "analysis_report.log");
 
-                if (!string.IsNullOrEmpty(lastReport))
-                    File.WriteAllText(reportPath, lastReport, new UTF8Encoding(false));
+                if (!string.IsNullOrEmpty(lastReport) && File.Exists(lastReport))
+                    File.Copy(lastReport, reportPath, true);
 
                 string finalCert = Path.Combine(root, "TyranoTagScanner_RELEASE_CERTIFICATE_V77.json");
                 string certCopy = Path.Combine(folder, "release_certificate.json");

@@ -136,9 +136,9 @@ namespace TyranoTagScanner
             scanStarted = DateTime.Now;
             lblElapsed.Text = "経過時間 00:00";
             lastReport = null;
+            CapturePreScanV70();
             gridProblems.Rows.Clear();
             txtReport.Clear();
-            CapturePreScanV70();
             txtError.Clear();
             btnOpenReport.Enabled = false;
             cardInvalid.Text = "■ 不正タグ候補\r\n解析中";
@@ -305,7 +305,7 @@ namespace TyranoTagScanner
             try
             {
                 string rootPrefix = root;
-                if (!rootPrefix.EndsWith("\\") && !rootPrefix.EndsWith("/")) rootPrefix += "\\";
+                if (!rootPrefix.EndsWith("\\") && !rootPrefix.EndsWith("/")) rootPrefix += Path.DirectorySeparatorChar;
                 string[] files = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
                 foreach (string path in files)
                 {

@@ -96,7 +96,7 @@ namespace TyranoTagScanner
             if (e.RowIndex < 0) return;
             string refFile = Convert.ToString(gridRefMatrixV25.Rows[e.RowIndex].Cells[3].Value);
             if (string.IsNullOrWhiteSpace(refFile)) return;
-            string path = Path.Combine(Path.Combine(txtRoot.Text, "data"), Path.Combine("scenario", refFile));
+            string path = Path.Combine(txtRoot.Text, Path.Combine("scenario", refFile));
             if (!File.Exists(path)) return;
             try
             {
@@ -289,8 +289,7 @@ namespace TyranoTagScanner
             if (e.RowIndex < 0) return;
             string refFile = Convert.ToString(gridAssetIndexV22.Rows[e.RowIndex].Cells[1].Value);
             if (string.IsNullOrEmpty(refFile) || string.IsNullOrEmpty(txtRoot.Text)) return;
-            string path = System.IO.Path.Combine(txtRoot.Text, "data");
-            path = System.IO.Path.Combine(path, "scenario");
+            string path = System.IO.Path.Combine(txtRoot.Text, "scenario");
             path = System.IO.Path.Combine(path, refFile);
             if (System.IO.File.Exists(path))
             {
