@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -71,6 +72,16 @@ namespace TyranoTagScanner.Tests
                 if (c is TabPage) Get<TabControl>("tabs").SelectedTab = (TabPage)c;
             b.PerformClick();
             Application.DoEvents();
+        }
+
+        // For a handler that ends in an information MessageBox: closes every other open window while it runs.
+        public void ClickClosingMessage(string button)
+        {
+            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += delegate { foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) if (f != Form) f.Close(); };
+            closer.Start();
+            Click(button);
+            closer.Stop();
         }
 
         public void Scan(string root)
