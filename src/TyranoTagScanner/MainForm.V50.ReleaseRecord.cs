@@ -39,14 +39,6 @@ namespace TyranoTagScanner
             if (save.ShowDialog(this) != DialogResult.OK) return;
             try
             {
-                int fixedCount = 0, hold = 0;
-                foreach (DataGridViewRow row in gridProblems.Rows)
-                {
-                    if (row.IsNewRow) continue;
-                    string state = Convert.ToString(row.Cells[3].Value);
-                    if (state == "修正済み") fixedCount++;
-                    else if (state == "保留") hold++;
-                }
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("{");
                 sb.AppendLine("  \"format\": \"TyranoTagScanner Release Record V50\",");
@@ -55,8 +47,6 @@ namespace TyranoTagScanner
                 sb.AppendLine("  \"audit_state\": \"READY\",");
                 sb.AppendLine("  \"issues_total\": " + CurrentProblemCountV47() + ",");
                 sb.AppendLine("  \"issues_todo\": " + TodoProblemCountV56() + ",");
-                sb.AppendLine("  \"issues_fixed\": " + fixedCount + ",");
-                sb.AppendLine("  \"issues_hold\": " + hold + ",");
                 sb.AppendLine("  \"baseline_present\": true,");
                 sb.AppendLine("  \"manual_ship_check_complete\": true");
                 sb.AppendLine("}");
