@@ -22,8 +22,8 @@ namespace TyranoTagScanner
                 current.Add(key);
                 r.Cells[6].Value = StableIssueIdV41(key);
                 string state = Convert.ToString(r.Cells[3].Value);
-                if (prev.Contains(key)) { r.Cells[5].Value = "継続"; continued++; }
-                else if (state == "修正済み") { r.Cells[5].Value = "再発"; r.Cells[3].Value = "未対応"; recurred++; }
+                if (state == "修正済み") { r.Cells[5].Value = "再発"; r.Cells[3].Value = "未対応"; recurred++; }
+                else if (prev.Contains(key)) { r.Cells[5].Value = "継続"; continued++; }
                 else { r.Cells[5].Value = "新規"; added++; }
             }
 

@@ -77,10 +77,13 @@ namespace TyranoTagScanner.Tests
 
                 h.Click("btnRcFreezeV75");
                 Assert.StartsWith("RC状態: SEALED", h.Text("lblRcFreezeStateV75"));
+                h.ClickClosingMessage("btnLedgerCertificateV76");
+                Assert.Contains("\"rc_state\": \"SEALED\"", File.ReadAllText(Path.Combine(root, "TyranoTagScanner_RELEASE_CERTIFICATE_V77.json")));
                 h.ClickClosingMessage("btnCreateArchiveV77");
                 string archive = Directory.GetDirectories(Path.Combine(root, "_TyranoTagScanner_ReleaseArchive")).Single();
                 Assert.StartsWith("RC-001_", Path.GetFileName(archive));
                 Assert.Equal(File.ReadAllText(h.Get<string>("lastReport")), File.ReadAllText(Path.Combine(archive, "analysis_report.log")));
+                Assert.Equal(new[] { "あり", "あり", "あり" }, h.Rows("gridReleaseArchiveV77")[0].Skip(2));
             });
         }
     }

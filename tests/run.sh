@@ -10,9 +10,11 @@ dotnet build tests/TyranoTagScanner.Tests.csproj -c Release -v q -nologo || exit
 state=$(mktemp -d)
 display=()
 [ -z "${DISPLAY:-}" ] && display=(xvfb-run -a)
+# the runner runs from the test output, so that Application.StartupPath holds the program's files (the manual)
+out=tests/bin/Release/net48
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.* "$out/"
 XDG_DATA_HOME="$state" FONTCONFIG_FILE="$PWD/stubs/fonts.conf" "${display[@]}" \
-    mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-    tests/bin/Release/net48/TyranoTagScanner.Tests.dll -noappdomain > "$state/out.txt" 2>&1
+    mono "$out/xunit.console.exe" "$out/TyranoTagScanner.Tests.dll" -noappdomain > "$state/out.txt" 2>&1
 rc=$?
 cat "$state/out.txt"
 summary=$(grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*" "$state/out.txt" | tail -n 1)
