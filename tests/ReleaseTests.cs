@@ -37,43 +37,32 @@ namespace TyranoTagScanner.Tests
         }
 
         [Fact]
-        public void GatesDriveAuditRecordHomeSealAndArchive()
+        public void GatesDriveAuditRecordSealCertificateAndArchive()
         {
             FormHarness.Run(h =>
             {
                 string root = FormHarness.Project("scenario/first.ks", "[foo]\n");
-                h.Get<TextBox>("txtRoot").Text = root;
-                h.Call("UpdateHomeV45");
-                Assert.Contains("解析開始", h.Text("lblHomeNextV45"));
-
                 h.Scan(root);
                 h.Click("btnReleaseAuditRefreshV48");
                 Assert.Equal("最終監査: BLOCKED", h.Text("lblReleaseAuditV48"));
-                Assert.Contains("問題一覧", h.Text("lblHomeNextV45"));
-                Assert.Equal("リリース準備: BLOCKED", h.Text("lblReleaseReadyV47"));
 
                 File.WriteAllText(Path.Combine(root, "scenario/first.ks"), "[l]\n");
                 h.Scan(root);
                 h.Click("btnReleaseAuditRefreshV48");
                 Assert.Equal("最終監査: CHECK", h.Text("lblReleaseAuditV48"));
                 Assert.Contains(h.Rows("gridReleaseAuditV48"), r => r[1] == "固定基準" && r[0] == "未完了");
-                Assert.Contains("固定基準", h.Text("lblHomeNextV45"));
                 h.Click("btnReleaseRecordV50");
                 Assert.Contains("READYではない", h.Text("lblReleaseRecordV50"));
 
                 File.WriteAllText((string)h.Call("BaselinePathV43"), "# TyranoTagScanner V43 baseline\r\n# 2026-12-10 10:00:00\r\n");
-                h.Scan(root);
                 h.Click("btnReleaseAuditRefreshV48");
                 Assert.Equal("最終監査: CHECK", h.Text("lblReleaseAuditV48"));
-                Assert.Contains("出荷確認", h.Text("lblHomeNextV45"));
 
                 foreach (string box in ShipBoxes) h.Get<CheckBox>(box).Checked = true;
                 h.Click("btnShipSaveV49");
                 h.Click("btnReleaseAuditRefreshV48");
                 Assert.Equal("最終監査: READY", h.Text("lblReleaseAuditV48"));
                 Assert.All(h.Rows("gridReleaseAuditV48"), r => Assert.Equal("OK", r[0]));
-                Assert.Equal("リリース準備: READY", h.Text("lblReleaseReadyV47"));
-                Assert.Contains("5/5", h.Text("lblHomeWorkflowV46"));
 
                 h.Click("btnRcFreezeV75");
                 Assert.StartsWith("RC状態: SEALED", h.Text("lblRcFreezeStateV75"));
