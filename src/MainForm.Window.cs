@@ -116,11 +116,11 @@ namespace TyranoTagScanner
                 gridProblems, MakeBar(lblAuditStateV19, lblVisibleV19));
 
             // 詳細レポート・診断ログ
-            txtReport = new RichTextBox { ReadOnly = true, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
+            txtReport = new RichTextBox { ReadOnly = true, WordWrap = false };
             btnOpenReport = MakeButton("レポートを開く", OpenReport_Click);
             btnOpenReport.Enabled = false;
             reportPage = MakePage("詳細レポート", MakeBar(btnOpenReport), txtReport);
-            txtError = new RichTextBox { ReadOnly = true, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
+            txtError = new RichTextBox { ReadOnly = true, WordWrap = false };
             errorPage = MakePage("診断ログ", txtError);
 
             // V22 素材参照DB
