@@ -27,7 +27,7 @@ namespace TyranoTagScanner
                     string msg = Convert.ToString(r.Cells[2].Value);
                     string show = msg;
                     if (show != null && show.Length > 90) show = show.Substring(0, 90) + "...";
-                    AddActionV33("A", "要修正", show, file, "実行時影響の可能性", "参照先・タグ記述を確認し、欠落素材または記述を修正", file);
+                    AddActionV33("A", "要修正", show, file, "実行時影響の可能性", "参照先・タグ記述を確認し、欠落素材または記述を修正", Path.Combine("scenario", file));
                     a++;
                 }
             }

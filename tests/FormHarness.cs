@@ -74,14 +74,18 @@ namespace TyranoTagScanner.Tests
             Application.DoEvents();
         }
 
-        // For a handler that ends in an information MessageBox: closes every other open window while it runs.
-        public void ClickClosingMessage(string button)
+        // For a handler that ends in a MessageBox: closes every other open window while it runs, and returns their titles.
+        public void ClickClosingMessage(string button) { Closing(() => Click(button)); }
+
+        public string Closing(Action act)
         {
+            string titles = "";
             System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
-            closer.Tick += delegate { foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) if (f != Form) f.Close(); };
+            closer.Tick += delegate { foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) if (f != Form) { titles += f.Text + ";"; f.Close(); } };
             closer.Start();
-            Click(button);
+            act();
             closer.Stop();
+            return titles;
         }
 
         public void Scan(string root)

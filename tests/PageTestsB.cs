@@ -44,6 +44,11 @@ namespace TyranoTagScanner.Tests
             return Clipboard.GetText().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        static void DoubleClick(DataGridView grid, int row)
+        {
+            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
+        }
+
         static IEnumerable<string> Sorted(IEnumerable<string> items) { return items.OrderBy(x => x, StringComparer.Ordinal); }
 
         // J7, J8: issue states and memos over a re-scan; lifecycle, IDs, resolved log, QA ledger, trend.
@@ -133,6 +138,9 @@ namespace TyranoTagScanner.Tests
                 h.Get<DataGridView>("gridRegressionV35").Rows.Clear();
                 h.Click("btnCompareBaselineV35");
                 Assert.Equal(6, h.Rows("gridRegressionV35", false).Count);
+                // J10, J21, J22: a problem row opens <root>/scenario/<file>, which the shell under Mono refuses
+                foreach (string grid in new[] { "gridRegressionV35", "gridActionPlanV33", "gridReleaseGateV34" })
+                    Assert.Equal("ファイルを開けません;", h.Closing(() => DoubleClick(h.Get<DataGridView>(grid), 0)));
 
                 h.Get<DataGridView>("gridHistoryV36").Rows.Clear();
                 h.Click("btnHistoryRefreshV36");
@@ -168,7 +176,7 @@ namespace TyranoTagScanner.Tests
                 Assert.Equal(named.Select(r => r.Cells[1].Value + " → " + r.Cells[3].Value.ToString().Split('「', '」')[1]).ToList(), named.Select(r =>
                 {
                     tabs.SelectedTab = h.Get<TabPage>("settingsPage");
-                    typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(health, new object[] { new DataGridViewCellEventArgs(0, r.Index) });
+                    DoubleClick(health, r.Index);
                     return r.Cells[1].Value + " → " + tabs.SelectedTab.Text;
                 }).ToList());
             });

@@ -260,7 +260,7 @@ namespace TyranoTagScanner
                 {
                     path = path.Substring(0, lineIndex);
                 }
-                OpenRelativeV31(path);
+                OpenRelativeV31(System.IO.Path.Combine("scenario", path));
             }
         }
 
@@ -338,7 +338,7 @@ namespace TyranoTagScanner
                         newCount++;
                     }
                     string next = known ? "既知問題。修正後に再解析" : "新規問題。リリース前に優先確認・修正";
-                    AddReleaseGateV34("BLOCKER", kind, location, state + " / " + detail, next, location);
+                    AddReleaseGateV34("BLOCKER", kind, location, state + " / " + detail, next, System.IO.Path.Combine("scenario", location));
                     blockerCount++;
                 }
             }
