@@ -134,7 +134,7 @@ namespace TyranoTagScanner
                 sb.AppendLine("{");
                 sb.AppendLine("  \"tool\": \"TyranoTagScanner 2.00\",");
                 sb.AppendLine("  \"generated\": \"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",");
-                sb.AppendLine("  \"project\": \"" + CsvSafeV76(root).Replace("\\", "\\\\").Replace("\"", "'") + "\",");
+                sb.AppendLine("  \"project\": \"" + JsonEscapeV50(root) + "\",");
                 sb.AppendLine("  \"rc_state\": \"SEALED\",");
                 sb.AppendLine("  \"static_issues\": 0,");
                 sb.AppendLine("  \"baseline_stamp\": \"" + RcBaselineStampV75() + "\",");

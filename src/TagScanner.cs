@@ -89,22 +89,27 @@ namespace TyranoTagScanner
             HashSet<string> labels = new HashSet<string>();
             HashSet<string> usedAudio = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> dynNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            bool unreadable = false;
             foreach (string rel in ksFiles)
             {
                 string[] lines;
                 try { lines = File.ReadAllLines(Path.Combine(root, rel), Encoding.UTF8); }
-                catch (Exception ex) { log.AppendLine("[WARN] " + rel + " を読み込めません: " + ex.Message); continue; }
+                catch (Exception ex) { log.AppendLine("[WARN] " + rel + " を読み込めません: " + ex.Message); unreadable = true; continue; }
                 List<Tag> tags = Parse(lines, rel.ToLowerInvariant(), labels);
                 parsed[rel] = tags;
                 foreach (Tag t in tags)
                 {
                     if (t.Name == "macro" && Attr(t, "name").Length > 0) macros.Add(Attr(t, "name"));
-                    string folder = AudioFolder(t.Name);
-                    string v = Attr(t, "storage");
-                    if (folder == null || v.Length == 0 || IsRemote(v)) continue;
-                    string found = Find(index, folder + v);
-                    if (IsDynamic(v)) dynNames.Add(FileNamePart(v));
-                    else if (found != null) usedAudio.Add(found);
+                    // storage は再生タグのフォルダ、clickse/enterse/leavese（link・glink・button など）は sound/
+                    foreach (string key in new string[] { "storage", "clickse", "enterse", "leavese" })
+                    {
+                        string folder = key == "storage" ? AudioFolder(t.Name) : "sound/";
+                        string v = Attr(t, key);
+                        if (folder == null || v.Length == 0 || IsRemote(v)) continue;
+                        string found = Find(index, folder + v);
+                        if (IsDynamic(v)) dynNames.Add(FileNamePart(v));
+                        else if (found != null) usedAudio.Add(found);
+                    }
                 }
             }
             log.AppendLine("[STAGE] パス1完了: マクロ " + macros.Count + " / ラベル " + labels.Count);
@@ -191,8 +196,10 @@ namespace TyranoTagScanner
             log.AppendLine("[STAGE] パス2完了: ファイル " + fileCount + " / タグ " + tagCount + " / 要対応 " + issues.Count);
 
             // 未使用SE/BGMの削除（パス1の静的参照が解決せず、動的参照のファイル名部分とも一致しない音声のみ）
+            // 読み込めない .ks があるときは参照を集めきれないため削除しない
             List<string> deleted = new List<string>();
-            if (deleteUnused)
+            if (deleteUnused && unreadable) log.AppendLine("[WARN] 読み込めない .ks があるため未使用SE/BGMを削除しません");
+            else if (deleteUnused)
             {
                 List<string> candidates = new List<string>(index.Keys);
                 candidates.Sort(StringComparer.OrdinalIgnoreCase);

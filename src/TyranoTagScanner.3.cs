@@ -210,7 +210,7 @@ namespace TyranoTagScanner
         private void ExportGridV30(DataGridView grid, string defaultName)
         {
             if (grid == null) return;
-            SaveFileDialog sfd = new SaveFileDialog();
+            using SaveFileDialog sfd = new SaveFileDialog();
             sfd.Filter = "CSV (*.csv)|*.csv";
             sfd.FileName = defaultName;
             if (sfd.ShowDialog(this) != DialogResult.OK) return;
@@ -235,8 +235,8 @@ namespace TyranoTagScanner
             }
             UTF8Encoding enc = new UTF8Encoding(true);
             string csv = sb.ToString();
-            File.WriteAllText(sfd.FileName, csv, enc);
-            lblStatus.Text = "CSVを出力しました。";
+            try { File.WriteAllText(sfd.FileName, csv, enc); lblStatus.Text = "CSVを出力しました。"; }
+            catch (Exception ex) { lblStatus.Text = "CSVの出力に失敗: " + ex.Message; }
         }
 
         private void StorageCsvV30_Click(object sender, EventArgs e) { ExportGridV30(gridStorageFoldersV30, "TyranoTagScanner_folder_storage.csv"); }

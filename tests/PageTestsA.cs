@@ -188,8 +188,9 @@ namespace TyranoTagScanner.Tests
                     "sound/old.ogg|未参照候補|SE|0|0|低" }, Sorted(h, "gridAssetIntelV28", 3, 0, 1, 4, 5, 7));
 
                 Assert.Equal(new[] { "fgimage/face.png", "scenario/first.ks", "sound/old.ogg" }, Sorted(h, "gridCleanupV29", 3));
-                Assert.StartsWith("整理候補: 表示 3/7件（要確認 3件）", h.Text("lblCleanupStatsV29"));
+                Assert.StartsWith("整理候補: 要確認 3 / 保留 1 / 使用中 3　候補容量 ", h.Text("lblCleanupStatsV29"));
                 Choose(h, "cmbCleanupFilterV29", "候補＋保留");
+                Assert.StartsWith("整理候補: 表示 4/7件（要確認 3件）", h.Text("lblCleanupStatsV29"));
                 Assert.Equal(new[] { "bgm/keep.ogg|保留", "fgimage/face.png|要確認", "scenario/first.ks|要確認", "sound/old.ogg|要確認" }, Sorted(h, "gridCleanupV29", 3, 0));
                 Choose(h, "cmbCleanupFilterV29", "すべて");
                 Assert.Equal(new[] { "使用中", "使用中", "使用中", "保留", "要確認", "要確認", "要確認" }, Sorted(h, "gridCleanupV29", 0));

@@ -90,6 +90,7 @@ namespace TyranoTagScanner.Tests
                 h.Get<ComboBox>("cmbProblemFilter").SelectedItem = "新規のみ";
                 Assert.Equal(new[] { "[bar]", "sound/hit.ogg" }, Sorted(h.Rows("gridProblems").Select(r => r[2].Split(' ')[0])));
                 Assert.Contains("[baz] 未定義のタグ", File.ReadAllText((string)h.Call("ResolvedPathV40")));
+                Assert.Contains(File.ReadAllLines((string)h.Call("IssueHistoryPathV42")), l => l.StartsWith(ids["[baz]"] + ","));
 
                 string[] top = h.Rows("gridQaLedgerV41")[0];
                 Assert.Equal(ledger + 1, h.Rows("gridQaLedgerV41").Count);

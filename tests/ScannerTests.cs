@@ -133,15 +133,23 @@ namespace TyranoTagScanner.Tests
         {
             string root = Project(
                 "bgm/used.ogg", "x", "bgm/keep.ogg", "x", "bgm/unused.mp3", "x", "bgm/notes.txt", "x",
-                "sound/plug.ogg", "x", "bgimage/unused.jpg", "x",
+                "sound/plug.ogg", "x", "sound/click.ogg", "x", "bgimage/unused.jpg", "x",
                 "others/plugin/x/init.ks", "[playse storage=\"plug.ogg\"]\n",
-                "scenario/first.ks", "[playbgm storage=\"USED.ogg\"]\n[playbgm storage=\"&f.dir/keep.ogg\"]\n");
+                "scenario/first.ks", "[playbgm storage=\"USED.ogg\"]\n[playbgm storage=\"&f.dir/keep.ogg\"]\n[link target=\"*a\" clickse=\"click.ogg\"]\n");
             string report = Scan(root, true, false);
             Assert.Contains("=== 削除した未使用SE/BGM ===\nbgm/unused.mp3\n===", report);
             Assert.Contains("[DELETE] bgm/unused.mp3", Log(root));
             Assert.False(File.Exists(Path.Combine(root, "bgm/unused.mp3")));
-            foreach (string kept in new string[] { "bgm/used.ogg", "bgm/keep.ogg", "bgm/notes.txt", "sound/plug.ogg", "bgimage/unused.jpg" })
+            foreach (string kept in new string[] { "bgm/used.ogg", "bgm/keep.ogg", "bgm/notes.txt", "sound/plug.ogg", "sound/click.ogg", "bgimage/unused.jpg" })
                 Assert.True(File.Exists(Path.Combine(root, kept)), kept);
+
+            // a .ks that cannot be read may hold the only reference: nothing is deleted
+            File.WriteAllText(Path.Combine(root, "sound/other.ogg"), "x");
+            File.WriteAllText(Path.Combine(root, "scenario/locked.ks"), "[playse storage=\"other.ogg\"]\n");
+            using (new FileStream(Path.Combine(root, "scenario/locked.ks"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Scan(root, true, false);
+            Assert.True(File.Exists(Path.Combine(root, "sound/other.ogg")));
+            Assert.Contains("[WARN] scenario/locked.ks を読み込めません", Log(root));
         }
 
         [Fact]

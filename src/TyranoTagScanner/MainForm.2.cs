@@ -263,7 +263,7 @@ namespace TyranoTagScanner
                     total, invalid, audio, stat, elapsed));
                 sw.Close();
             }
-            catch { }
+            catch { if (sw != null) try { sw.Dispose(); } catch { } }
 
             LoadHistoryV36();
         }

@@ -117,7 +117,7 @@ namespace TyranoTagScanner
                 if (row.IsNewRow) continue;
                 sb.AppendFormat("{0}\t{1}\t{2}\t{3}\t{4}\r\n", row.Cells[0].Value, row.Cells[1].Value, row.Cells[2].Value, row.Cells[3].Value, row.Cells[4].Value);
             }
-            try { System.Windows.Forms.Clipboard.SetText(sb.ToString()); } catch (System.Exception) { }
+            try { System.Windows.Forms.Clipboard.SetText(sb.ToString()); } catch (System.Exception ex) { lblStatus.Text = "コピー失敗: " + ex.Message; }
         }
 
     }

@@ -46,7 +46,10 @@ namespace TyranoTagScanner
                     }
                     if (System.Convert.ToString(row.Cells[5].Value) == "再発") recur++;
                     sb.AppendFormat("{0},{1},{2},{3},{4}\r\n", state, firstSeen, now, seen, recur);
+                    map.Remove(state);
                 }
+                // 今回検出されなかった項目も履歴に残す（再検出時に初回日時・回数を引き継ぐ）
+                foreach (string[] old in map.Values) sb.Append(string.Join(",", old)).Append("\r\n");
                 var enc = new System.Text.UTF8Encoding(false);
                 string body = sb.ToString();
                 System.IO.File.WriteAllText(path, body, enc);

@@ -48,7 +48,7 @@ namespace TyranoTagScanner
                 }
                 if (lblQaLedgerV41 != null) lblQaLedgerV41.Text = "QA台帳: " + gridQaLedgerV41.Rows.Count + "回（最新を上に表示）";
             }
-            catch { }
+            catch (System.Exception ex) { if (lblQaLedgerV41 != null) lblQaLedgerV41.Text = "QA台帳: 読み込みに失敗: " + ex.Message; }
         }
 
         private void AppendQaLedgerV41()
@@ -63,6 +63,7 @@ namespace TyranoTagScanner
                 else if (st == "保留") hold++;
                 else active++;
             }
+            string failed = null;
             try
             {
                 var line = string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8}\r\n",
@@ -71,8 +72,9 @@ namespace TyranoTagScanner
                     active, fixedCount, hold);
                 System.IO.File.AppendAllText(QaLedgerPathV41(), line, new System.Text.UTF8Encoding(false));
             }
-            catch { }
+            catch (System.Exception ex) { failed = ex.Message; }
             LoadQaLedgerV41();
+            if (failed != null && lblQaLedgerV41 != null) lblQaLedgerV41.Text += "　今回の記録に失敗: " + failed;
         }
 
         private void QaReloadV41_Click(object A_0, System.EventArgs A_1)

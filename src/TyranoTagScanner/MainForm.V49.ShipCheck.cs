@@ -76,8 +76,8 @@ namespace TyranoTagScanner
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("項目,状態");
             foreach (CheckBox box in ShipBoxesV49()) sb.AppendLine(CsvEscapeV24(box.Text) + "," + CsvEscapeV24(box.Checked ? "確認済み" : "未確認"));
-            File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true));
-            lblStatus.Text = "出荷確認CSVを出力しました。";
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "出荷確認CSVを出力しました。"; }
+            catch (Exception ex) { lblStatus.Text = "出荷確認CSVの出力に失敗: " + ex.Message; }
         }
     }
 }

@@ -104,8 +104,8 @@ namespace TyranoTagScanner
                 else { state = "未参照候補"; unreferenced++; }
                 gridUsageLedgerV26.Rows.Add(state, kind, file, rel, cnt.ToString(), where);
             }
-            if (lblUsageStatsV26 != null) lblUsageStatsV26.Text = string.Format("使用状況: 使用中 {0} / 未参照候補 {1} / 保留 {2}  （動的参照あり:{3}）", inUse, unreferenced, kept, hasDynamic ? "はい" : "いいえ");
             ApplyUsageFilterV26();
+            if (lblUsageStatsV26 != null) lblUsageStatsV26.Text = string.Format("使用状況: 使用中 {0} / 未参照候補 {1} / 保留 {2}  （動的参照あり:{3}）", inUse, unreferenced, kept, hasDynamic ? "はい" : "いいえ");
         }
 
         private void ApplyUsageFilterV26()
@@ -167,8 +167,8 @@ namespace TyranoTagScanner
                 if (r.Dynamic) dyn++; else stat++;
                 gridRefTraceV27.Rows.Add(mode, r.Kind, r.Tag, r.Resource, r.Resolved, r.File, r.Line);
             }
-            if (lblRefTraceStatsV27 != null) lblRefTraceStatsV27.Text = string.Format("参照履歴: {0}件（静的 {1} / 動的 {2}）", refs.Count, stat, dyn);
             ApplyReferenceTraceFilterV27();
+            if (lblRefTraceStatsV27 != null) lblRefTraceStatsV27.Text = string.Format("参照履歴: {0}件（静的 {1} / 動的 {2}）", refs.Count, stat, dyn);
         }
 
         private void ApplyReferenceTraceFilterV27()

@@ -73,9 +73,8 @@ namespace TyranoTagScanner {
 
 			UTF8Encoding utf8 = new UTF8Encoding(true);
 
-			File.WriteAllText(sfd.FileName, sb.ToString(), utf8);
-
-			lblStatus.Text = "最終監査票CSVを保存しました。";
+			try { File.WriteAllText(sfd.FileName, sb.ToString(), utf8); lblStatus.Text = "最終監査票CSVを保存しました。"; }
+			catch (Exception ex) { lblStatus.Text = "最終監査票CSVの保存に失敗: " + ex.Message; }
 
 		}
 

@@ -313,14 +313,14 @@ namespace TyranoTagScanner
                 gridCleanupV29.Rows.Add(decision, kind, asset, rel, FormatBytesV29(size), modified, reason);
             }
 
+            ApplyCleanupFilterV29();
+
             if (lblCleanupStatsV29 != null)
             {
                 lblCleanupStatsV29.Text =
                     "整理候補: 要確認 " + candidate + " / 保留 " + hold +
                     " / 使用中 " + used + "　候補容量 " + FormatBytesV29(bytes);
             }
-
-            ApplyCleanupFilterV29();
         }
 
         private void ApplyCleanupFilterV29()

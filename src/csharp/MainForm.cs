@@ -43,7 +43,7 @@ namespace TyranoTagScanner
             {
                 return;
             }
-            SaveFileDialog sfd = new SaveFileDialog();
+            using SaveFileDialog sfd = new SaveFileDialog();
             sfd.Filter = "HTML (*.html)|*.html";
             sfd.FileName = "TyranoTagScanner_Audit_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".html";
             if (sfd.ShowDialog() != DialogResult.OK)

@@ -52,9 +52,9 @@ namespace TyranoTagScanner
                     }
                     gridRefMatrixV25.Rows.Add(matchState, useKind, storage, refFile, refLine, refBody);
                 }
+                ApplyRefMatrixFilterV25();
                 if (lblRefMatrixStatsV25 != null)
                     lblRefMatrixStatsV25.Text = string.Format("参照照合: 存在 {0} / 不足 {1} / 動的・保留 {2}", existsCount, missingCount, dynamicCount);
-                ApplyRefMatrixFilterV25();
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace TyranoTagScanner
             DataGridViewRow row = gridAssetIndexV22.Rows[e.RowIndex];
             string state = Convert.ToString(row.Cells[0].Value);
             row.Cells[e.ColumnIndex].ToolTipText = Convert.ToString(row.Cells[3].Value);
-            if (state.Contains("不足")) row.DefaultCellStyle.Font = new Font(gridAssetIndexV22.Font, FontStyle.Bold);
+            if (state.Contains("不足") && row.DefaultCellStyle.Font == null) row.DefaultCellStyle.Font = new Font(gridAssetIndexV22.Font, FontStyle.Bold);
         }
 
         private void AssetIndexFilterV22_Changed(object sender, EventArgs e) { ApplyAssetIndexFilterV22(); }
@@ -248,8 +248,8 @@ namespace TyranoTagScanner
             if (gridAssetIndexV22 == null || gridAssetIndexV22.SelectedRows.Count == 0) return;
             DataGridViewRow row = gridAssetIndexV22.SelectedRows[0];
             string text = Convert.ToString(row.Cells[0].Value) + "	" + Convert.ToString(row.Cells[1].Value) + " (行 " + Convert.ToString(row.Cells[2].Value) + ")	" + Convert.ToString(row.Cells[3].Value);
-            Clipboard.SetText(text);
-            lblStatus.Text = "素材参照をコピーしました。";
+            try { Clipboard.SetText(text); lblStatus.Text = "素材参照をコピーしました。"; }
+            catch (Exception ex) { lblStatus.Text = "コピー失敗: " + ex.Message; }
         }
         private void AssetIndexCsvV22_Click(object sender, EventArgs e)
         {
