@@ -14,7 +14,7 @@ namespace TyranoTagScanner
             return v.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
 
-        private void OpenStateFolderV54_Click(object A_0, EventArgs A_1)
+        private void OpenStateFolderV54_Click(object sender, EventArgs e)
         {
             string p = null;
             ProcessStartInfo psi = null;
@@ -37,7 +37,7 @@ namespace TyranoTagScanner
             GC.KeepAlive(this);
         }
 
-        private void ExportAuditHtmlV54_Click(object A_0, EventArgs A_1)
+        private void ExportAuditHtmlV54_Click(object sender, EventArgs e)
         {
             if (gridProblems == null)
             {
@@ -92,7 +92,7 @@ namespace TyranoTagScanner
             GC.KeepAlive(this);
         }
 
-        private void NextTodoV53_Click(object A_0, EventArgs A_1)
+        private void NextTodoV53_Click(object sender, EventArgs e)
         {
             if (gridProblems == null || gridProblems.Rows.Count == 0)
             {
@@ -116,19 +116,19 @@ namespace TyranoTagScanner
             GC.KeepAlive(this);
         }
 
-        private void IssueTodoV39_Click(object A_0, EventArgs A_1)
+        private void IssueTodoV39_Click(object sender, EventArgs e)
         {
             SetSelectedIssueStateV39("未対応");
         }
-        private void IssueDoneV39_Click(object A_0, EventArgs A_1)
+        private void IssueDoneV39_Click(object sender, EventArgs e)
         {
             SetSelectedIssueStateV39("修正済み");
         }
-        private void IssueHoldV39_Click(object A_0, EventArgs A_1)
+        private void IssueHoldV39_Click(object sender, EventArgs e)
         {
             SetSelectedIssueStateV39("保留");
         }
-        private void IssueSaveV39_Click(object A_0, EventArgs A_1)
+        private void IssueSaveV39_Click(object sender, EventArgs e)
         {
             SaveIssueWorkflowV39();
             RefreshHealthV37();
@@ -136,7 +136,7 @@ namespace TyranoTagScanner
             lblStatus.Text = "対応状態とメモを保存しました。";
             GC.KeepAlive(this);
         }
-        private void IssueWorkflowEditedV39(object A_0, DataGridViewCellEventArgs e)
+        private void IssueWorkflowEditedV39(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex >= 0 && (e.ColumnIndex == 3 || e.ColumnIndex == 4))
             {
@@ -263,7 +263,7 @@ namespace TyranoTagScanner
             CompareBaselineV35();
         }
 
-        private void HealthGridV38_DoubleClick(object A_0, DataGridViewCellEventArgs e)
+        private void HealthGridV38_DoubleClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0 || gridHealthV37 == null) { return; }
             string tab = Convert.ToString(gridHealthV37.Rows[e.RowIndex].Cells[1].Value);

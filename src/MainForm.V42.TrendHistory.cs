@@ -59,7 +59,7 @@ namespace TyranoTagScanner
             catch (System.Exception ex) { if (lblTrendV42 != null) lblTrendV42.Text = "品質推移: 読み込みに失敗: " + ex.Message; }
         }
 
-        private void TrendReloadV42_Click(object A_0, System.EventArgs A_1)
+        private void TrendReloadV42_Click(object sender, System.EventArgs e)
         {
             LoadTrendV42();
         }

@@ -2,7 +2,7 @@ namespace TyranoTagScanner
 {
     public partial class MainForm
     {
-        private void SetBaselineV43_Click(object A_0, System.EventArgs A_1)
+        private void SetBaselineV43_Click(object sender, System.EventArgs e)
         {
             if (gridProblems == null) return;
             int count = 0;
@@ -103,12 +103,12 @@ namespace TyranoTagScanner
             }
         }
 
-        private void ReloadBaselineV43_Click(object A_0, System.EventArgs A_1)
+        private void ReloadBaselineV43_Click(object sender, System.EventArgs e)
         {
             LoadBaselineReviewV43();
         }
 
-        private void CopyBaselineV43_Click(object A_0, System.EventArgs A_1)
+        private void CopyBaselineV43_Click(object sender, System.EventArgs e)
         {
             if (gridBaselineV43 == null || gridBaselineV43.Rows.Count == 0) return;
             var sb = new System.Text.StringBuilder();

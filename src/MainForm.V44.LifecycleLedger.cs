@@ -77,12 +77,12 @@ namespace TyranoTagScanner
             if (failed != null && lblQaLedgerV41 != null) lblQaLedgerV41.Text += "　今回の記録に失敗: " + failed;
         }
 
-        private void QaReloadV41_Click(object A_0, System.EventArgs A_1)
+        private void QaReloadV41_Click(object sender, System.EventArgs e)
         {
             LoadQaLedgerV41();
         }
 
-        private void QaOpenV41_Click(object A_0, System.EventArgs A_1)
+        private void QaOpenV41_Click(object sender, System.EventArgs e)
         {
             var p = QaLedgerPathV41();
             if (!System.IO.File.Exists(p))
