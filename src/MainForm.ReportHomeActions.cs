@@ -16,25 +16,19 @@ namespace TyranoTagScanner
 
         private void OpenStateFolderV54_Click(object sender, EventArgs e)
         {
-            string p = null;
-            ProcessStartInfo psi = null;
-            Exception ex = null;
             try
             {
-                string appName = "TyranoTagScanner";
-                p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), appName);
+                string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TyranoTagScanner");
                 if (!Directory.Exists(p)) { Directory.CreateDirectory(p); }
-                psi = new ProcessStartInfo();
+                ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = p;
                 psi.UseShellExecute = true;
                 Process.Start(psi);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ex = ex2;
-                lblStatus.Text = ("状態フォルダを開けません: " + ex.Message);
+                lblStatus.Text = "状態フォルダを開けません: " + ex.Message;
             }
-            GC.KeepAlive(this);
         }
 
         private void ExportAuditHtmlV54_Click(object sender, EventArgs e)
@@ -48,7 +42,6 @@ namespace TyranoTagScanner
             sfd.FileName = "TyranoTagScanner_Audit_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".html";
             if (sfd.ShowDialog() != DialogResult.OK)
             {
-                GC.KeepAlive(this);
                 return;
             }
             try
@@ -83,13 +76,12 @@ namespace TyranoTagScanner
                 UTF8Encoding enc = new UTF8Encoding(false);
                 string text = html.ToString();
                 File.WriteAllText(sfd.FileName, text, enc);
-                lblStatus.Text = ("監査HTMLを保存しました: " + sfd.FileName);
+                lblStatus.Text = "監査HTMLを保存しました: " + sfd.FileName;
             }
             catch (Exception ex)
             {
-                lblStatus.Text = ("監査HTMLの保存に失敗: " + ex.Message);
+                lblStatus.Text = "監査HTMLの保存に失敗: " + ex.Message;
             }
-            GC.KeepAlive(this);
         }
 
         private void NextTodoV53_Click(object sender, EventArgs e)
@@ -97,7 +89,6 @@ namespace TyranoTagScanner
             if (gridProblems == null || gridProblems.Rows.Count == 0)
             {
                 lblStatus.Text = "未対応項目はありません。";
-                GC.KeepAlive(this);
                 return;
             }
             cmbProblemFilter.SelectedItem = "未対応のみ";
@@ -109,11 +100,9 @@ namespace TyranoTagScanner
                 if (row.Cells.Count > 0) { gridProblems.CurrentCell = row.Cells[0]; }
                 tabs.SelectedTab = problemsPage;
                 lblStatus.Text = "次の未対応項目を選択しました。ダブルクリックで参照元を開けます。";
-                GC.KeepAlive(this);
                 return;
             }
             lblStatus.Text = "未対応項目はありません。";
-            GC.KeepAlive(this);
         }
 
         private void IssueTodoV39_Click(object sender, EventArgs e)
@@ -134,7 +123,6 @@ namespace TyranoTagScanner
             RefreshHealthV37();
             UpdateHomeV45();
             lblStatus.Text = "対応状態とメモを保存しました。";
-            GC.KeepAlive(this);
         }
         private void IssueWorkflowEditedV39(object sender, DataGridViewCellEventArgs e)
         {
@@ -282,7 +270,6 @@ private int SafeIntV37(object v)
         {
             int n = 0;
             int.TryParse(Convert.ToString(v), out n);
-            GC.KeepAlive(this);
             return n;
         }
 
@@ -308,29 +295,25 @@ private int SafeIntV37(object v)
                 }
             }
             catch (Exception) { }
-            GC.KeepAlive(this);
             return latest;
         }
 
         private void AddHealthRowV37(string level, string area, string state, string action)
         {
             if (gridHealthV37 != null) { gridHealthV37.Rows.Add(level, area, state, action); }
-            GC.KeepAlive(this);
         }
 
         private void SelectTabByTextV38(string text)
         {
-            if (tabs == null || string.IsNullOrWhiteSpace(text)) { GC.KeepAlive(this); return; }
+            if (tabs == null || string.IsNullOrWhiteSpace(text)) { return; }
             foreach (TabPage page in tabs.TabPages)
             {
                 if (page != null && page.Text == text)
                 {
                     tabs.SelectedTab = page;
-                    GC.KeepAlive(this);
                     return;
                 }
             }
-            GC.KeepAlive(this);
         }
     }
 }
