@@ -73,9 +73,7 @@ namespace TyranoTagScanner
                 html.Append("<p>固定基準: " + (baseExists ? "あり" : "なし") + " / 実機確認: " + (ShipAllCheckedV49() ? "完了" : "未完了") + "</p>");
                 html.Append("<h2>要対応一覧</h2><table><thead><tr><th>状態</th><th>種類</th><th>場所</th><th>内容</th><th>メモ</th></tr></thead><tbody>" + rows + "</tbody></table>");
                 html.Append("<div class='note'>このHTMLは監査時点の静的解析・作業状態を保存する証跡です。ゲーム全体の正常動作を保証するものではありません。</div></body></html>");
-                UTF8Encoding enc = new UTF8Encoding(false);
-                string text = html.ToString();
-                File.WriteAllText(sfd.FileName, text, enc);
+                File.WriteAllText(sfd.FileName, html.ToString(), new UTF8Encoding(false));
                 lblStatus.Text = "監査HTMLを保存しました: " + sfd.FileName;
             }
             catch (Exception ex)

@@ -35,7 +35,7 @@ namespace TyranoTagScanner
                 sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[0].Value))).Append(","); sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[1].Value))).Append(","); sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[2].Value))).Append(","); sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[3].Value))).Append(",");
                 sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[4].Value))).AppendLine();
             }
-            try { var enc = new UTF8Encoding(true); File.WriteAllText(sfd.FileName, sb.ToString(), enc); lblStatus.Text = "素材台帳CSVを出力しました。"; }
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "素材台帳CSVを出力しました。"; }
             catch (Exception ex) { MessageBox.Show("素材台帳CSVを保存できませんでした。\r\n" + ex.Message, "CSV出力", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
         private List<RefUseV26> ParseReferenceLedgerV26(string? all)
@@ -151,7 +151,7 @@ namespace TyranoTagScanner
                 for (int c = 0; c < 6; c++) { if (c > 0) sb.Append(","); sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[c].Value))); }
                 sb.AppendLine();
             }
-            try { var enc = new UTF8Encoding(true); File.WriteAllText(sfd.FileName, sb.ToString(), enc); lblStatus.Text = "使用状況CSVを出力しました。"; }
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "使用状況CSVを出力しました。"; }
             catch (Exception ex) { MessageBox.Show("使用状況CSVを保存できませんでした。\r\n" + ex.Message, "CSV出力", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
@@ -215,7 +215,7 @@ namespace TyranoTagScanner
                 for (int c = 0; c < 7; c++) { if (c > 0) sb.Append(","); sb.Append(CsvEscapeV24(Convert.ToString(r.Cells[c].Value))); }
                 sb.AppendLine();
             }
-            try { var enc = new UTF8Encoding(true); File.WriteAllText(sfd.FileName, sb.ToString(), enc); lblStatus.Text = "参照履歴CSVを出力しました。"; }
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "参照履歴CSVを出力しました。"; }
             catch (Exception ex) { MessageBox.Show("参照履歴CSVを保存できませんでした。\r\n" + ex.Message, "CSV出力", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 

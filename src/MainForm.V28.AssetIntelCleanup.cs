@@ -192,8 +192,7 @@ namespace TyranoTagScanner
 
             try
             {
-                UTF8Encoding enc = new UTF8Encoding(true);
-                File.WriteAllText(sfd.FileName, sb.ToString(), enc);
+                File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true));
                 lblStatus.Text = "素材分析CSVを出力しました。";
             }
             catch (Exception ex)
@@ -456,8 +455,7 @@ namespace TyranoTagScanner
 
             try
             {
-                UTF8Encoding enc = new UTF8Encoding(true);
-                File.WriteAllText(sfd.FileName, sb.ToString(), enc);
+                File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true));
                 lblStatus.Text = "整理候補CSVを出力しました。";
             }
             catch (Exception ex)

@@ -233,9 +233,7 @@ namespace TyranoTagScanner
                 }
                 sb.AppendLine();
             }
-            UTF8Encoding enc = new UTF8Encoding(true);
-            string csv = sb.ToString();
-            try { File.WriteAllText(sfd.FileName, csv, enc); lblStatus.Text = "CSVを出力しました。"; }
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "CSVを出力しました。"; }
             catch (Exception ex) { lblStatus.Text = "CSVの出力に失敗: " + ex.Message; }
         }
 

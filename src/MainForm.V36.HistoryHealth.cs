@@ -206,12 +206,10 @@ namespace TyranoTagScanner
 
         private string HistoryPathV36()
         {
-            string folder = null;
-            string normalized = null;
-            folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TyranoTagScanner");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TyranoTagScanner");
             Directory.CreateDirectory(folder);
 
-            normalized = txtRoot == null ? "" : txtRoot.Text.Trim().ToLowerInvariant();
+            string normalized = txtRoot == null ? "" : txtRoot.Text.Trim().ToLowerInvariant();
             uint hash = 2166136261;
             foreach (char ch in normalized)
             {
@@ -247,12 +245,10 @@ namespace TyranoTagScanner
             CountIssuesV36(ref invalid, ref audio, ref stat);
             int total = invalid + audio + stat;
 
-            string elapsed = null;
-            string path = null;
             StreamWriter sw = null;
             var span = DateTime.Now - scanStarted;
-            elapsed = ((int)span.TotalMinutes).ToString("00") + ":" + span.Seconds.ToString("00");
-            path = HistoryPathV36();
+            string elapsed = ((int)span.TotalMinutes).ToString("00") + ":" + span.Seconds.ToString("00");
+            string path = HistoryPathV36();
             try
             {
                 bool createNew = !File.Exists(path);
@@ -399,12 +395,10 @@ namespace TyranoTagScanner
 
         private string BaselinePathV35()
         {
-            string folder = null;
-            string normalized = null;
-            folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TyranoTagScanner");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TyranoTagScanner");
             Directory.CreateDirectory(folder);
 
-            normalized = txtRoot == null ? "" : txtRoot.Text.Trim().ToLowerInvariant();
+            string normalized = txtRoot == null ? "" : txtRoot.Text.Trim().ToLowerInvariant();
             uint hash = 2166136261;
             foreach (char ch in normalized)
             {

@@ -33,8 +33,7 @@ namespace TyranoTagScanner
                     int.TryParse(c[5], out errors);
                     double score = (total + errors > 0) ? (100.0 * errors / (total + errors)) : 100.0;
                     string deltaText = (prevTotal < 0) ? "-" : ((delta > 0 ? "+" + delta : delta.ToString()));
-                    string deltaValue = deltaText;
-                    gridTrendV42.Rows.Insert(0, c[0], c[1], deltaValue, c[2], c[4], c[5], c[6], c[7], score.ToString("F1") + "%");
+                    gridTrendV42.Rows.Insert(0, c[0], c[1], deltaText, c[2], c[4], c[5], c[6], c[7], score.ToString("F1") + "%");
                     older = latestTotal;
                     latestTotal = total;
                     int.TryParse(c[2], out lastNew);

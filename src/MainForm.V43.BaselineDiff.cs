@@ -34,9 +34,7 @@ namespace TyranoTagScanner
 
             try
             {
-                var enc = new System.Text.UTF8Encoding(false);
-                string body = sb.ToString();
-                System.IO.File.WriteAllText(BaselinePathV43(), body, enc);
+                System.IO.File.WriteAllText(BaselinePathV43(), sb.ToString(), new System.Text.UTF8Encoding(false));
                 LoadBaselineReviewV43();
                 UpdateHomeV45();
             }

@@ -50,9 +50,7 @@ namespace TyranoTagScanner
                 }
                 // 今回検出されなかった項目も履歴に残す（再検出時に初回日時・回数を引き継ぐ）
                 foreach (string[] old in map.Values) sb.Append(string.Join(",", old)).Append("\r\n");
-                var enc = new System.Text.UTF8Encoding(false);
-                string body = sb.ToString();
-                System.IO.File.WriteAllText(path, body, enc);
+                System.IO.File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(false));
             }
             catch { }
         }

@@ -209,8 +209,7 @@ namespace TyranoTagScanner
         }
         private string LatestReleaseGenerationV77()
         {
-            object value = null;
-            if (gridReleaseLedgerV76 != null && gridReleaseLedgerV76.Rows.Count > 0) { value = gridReleaseLedgerV76.Rows[0].Cells[0].Value; if (value != null) return Convert.ToString(value); }
+            if (gridReleaseLedgerV76 != null && gridReleaseLedgerV76.Rows.Count > 0) { object value = gridReleaseLedgerV76.Rows[0].Cells[0].Value; if (value != null) return Convert.ToString(value); }
             return "RC-UNNUMBERED";
         }
         private void RefreshReleaseArchiveV77()

@@ -71,9 +71,7 @@ namespace TyranoTagScanner {
 
 			}
 
-			UTF8Encoding utf8 = new UTF8Encoding(true);
-
-			try { File.WriteAllText(sfd.FileName, sb.ToString(), utf8); lblStatus.Text = "最終監査票CSVを保存しました。"; }
+			try { File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); lblStatus.Text = "最終監査票CSVを保存しました。"; }
 			catch (Exception ex) { lblStatus.Text = "最終監査票CSVの保存に失敗: " + ex.Message; }
 
 		}
@@ -323,9 +321,7 @@ namespace TyranoTagScanner {
 
 				sb.Append(DateTime.Now.ToString("s")).Append(",").Append(resolved).Append(",").Append(remaining).AppendLine();
 
-				UTF8Encoding utf8nb = new UTF8Encoding(true);
-
-				File.AppendAllText(log, sb.ToString(), utf8nb);
+				File.AppendAllText(log, sb.ToString(), new UTF8Encoding(true));
 
 			} catch (Exception) { }
 

@@ -55,8 +55,7 @@ namespace TyranoTagScanner
                     CsvSafeV76(root),
                     RcBaselineStampV75());
 
-                UTF8Encoding enc = new UTF8Encoding(false);
-                File.AppendAllText(ReleaseLedgerPathV76(), line, enc);
+                File.AppendAllText(ReleaseLedgerPathV76(), line, new UTF8Encoding(false));
             }
             catch { }
 
@@ -141,8 +140,7 @@ namespace TyranoTagScanner
                 sb.AppendLine("  \"device_check\": \"complete\"");
                 sb.AppendLine("}");
 
-                UTF8Encoding enc = new UTF8Encoding(false);
-                File.WriteAllText(file, sb.ToString(), enc);
+                File.WriteAllText(file, sb.ToString(), new UTF8Encoding(false));
                 lblStatus.Text = "V76: 最終証明JSONを保存しました。";
                 MessageBox.Show(this, "最終証明JSONを保存しました。\r\n" + file, "V76 最終証明");
             }

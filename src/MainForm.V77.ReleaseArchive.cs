@@ -67,8 +67,7 @@ namespace TyranoTagScanner
                 sb.AppendLine("  \"release_certificate\": \"" + (File.Exists(certCopy) ? "saved" : "not_generated") + "\"");
                 sb.AppendLine("}");
 
-                UTF8Encoding enc = new UTF8Encoding(false);
-                File.WriteAllText(Path.Combine(folder, "archive_manifest.json"), sb.ToString(), enc);
+                File.WriteAllText(Path.Combine(folder, "archive_manifest.json"), sb.ToString(), new UTF8Encoding(false));
                 RefreshReleaseArchiveV77();
 
                 lblStatus.Text = "V77: SEALED RCの完成アーカイブを保存しました。";

@@ -247,7 +247,7 @@ namespace TyranoTagScanner
 
         Label MakeCard(string title, string value)
         {
-            var l = new Label
+            return new Label
             {
                 Text = title + "\r\n" + value,
                 AutoSize = false,
@@ -257,7 +257,6 @@ namespace TyranoTagScanner
                 BorderStyle = BorderStyle.FixedSingle,
                 Font = new Font("Yu Gothic UI", 11, FontStyle.Bold)
             };
-            return l;
         }
     }
 }
