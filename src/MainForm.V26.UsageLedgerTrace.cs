@@ -44,11 +44,11 @@ namespace TyranoTagScanner
             if (string.IsNullOrEmpty(all)) return refs;
             string begin = "=== V26_REFERENCE_LEDGER_BEGIN ===";
             string end = "=== V26_REFERENCE_LEDGER_END ===";
-            int lb = all.IndexOf(begin, StringComparison.Ordinal);
-            if (lb < 0) return refs;
-            int el = all.IndexOf(end, lb, StringComparison.Ordinal);
-            if (el < 0) return refs;
-            string body = all.Substring(lb + begin.Length, el - (lb + begin.Length));
+            int beginAt = all.IndexOf(begin, StringComparison.Ordinal);
+            if (beginAt < 0) return refs;
+            int endAt = all.IndexOf(end, beginAt, StringComparison.Ordinal);
+            if (endAt < 0) return refs;
+            string body = all.Substring(beginAt + begin.Length, endAt - (beginAt + begin.Length));
             foreach (var line0 in body.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string line = line0.TrimEnd(new char[] { '\r' });
@@ -175,7 +175,7 @@ namespace TyranoTagScanner
         {
             if (gridRefTraceV27 == null) return;
             string want = (cmbRefTraceStateV27 != null && cmbRefTraceStateV27.SelectedItem != null) ? cmbRefTraceStateV27.SelectedItem.ToString() : "すべて";
-            string kis = (cmbRefTraceKindV27 != null && cmbRefTraceKindV27.SelectedItem != null) ? cmbRefTraceKindV27.SelectedItem.ToString() : "すべて";
+            string wantKind = (cmbRefTraceKindV27 != null && cmbRefTraceKindV27.SelectedItem != null) ? cmbRefTraceKindV27.SelectedItem.ToString() : "すべて";
             string search = (txtRefTraceSearchV27 != null) ? txtRefTraceSearchV27.Text.Trim() : "";
             int shown = 0, total = 0; string? mode = null; string? kind = null; string? hay = null;
             foreach (DataGridViewRow r in gridRefTraceV27.Rows)
@@ -185,7 +185,7 @@ namespace TyranoTagScanner
                 hay = "";
                 for (int c = 1; c < 7; c++) hay = hay + " " + (Convert.ToString(r.Cells[c].Value) ?? "");
                 bool ok = (want == "すべて" || mode == want);
-                if (ok && kis != "すべて" && kind != kis) ok = false;
+                if (ok && wantKind != "すべて" && kind != wantKind) ok = false;
                 if (ok && search.Length > 0 && hay.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0) ok = false;
                 r.Visible = ok;
                 if (ok) shown++;

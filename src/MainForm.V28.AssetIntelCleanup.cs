@@ -20,10 +20,10 @@ namespace TyranoTagScanner
             {
                 if (row.IsNewRow) continue;
 
-                string kind = Convert.ToString(row.Cells[1].Value);
+                string name = Convert.ToString(row.Cells[1].Value);
                 string rel = Convert.ToString(row.Cells[2].Value);
                 string relKey = NormalizeAssetKeyV26(rel);
-                string fileKey = NormalizeAssetKeyV26(kind);
+                string fileKey = NormalizeAssetKeyV26(name);
 
                 int matches = 0;
                 string firstUse = "";
@@ -90,7 +90,7 @@ namespace TyranoTagScanner
                 gridAssetIntelV28.Rows.Add(
                     state,
                     AssetKindFromRelativeV28(rel),
-                    kind,
+                    name,
                     rel,
                     matches.ToString(),
                     scenarios.Count.ToString(),

@@ -60,13 +60,13 @@ namespace TyranoTagScanner
                     c++;
                     try
                     {
-                        var mm = size.ToUpperInvariant();
+                        var sizeText = size.ToUpperInvariant();
                         double n = 0;
-                        string nn = mm.Replace("GB", "").Replace("MB", "").Replace("KB", "").Replace("B", "").Trim();
-                        double.TryParse(nn, out n);
-                        if (mm.Contains("GB")) dup += (long)(n * 1024 * 1024 * 1024);
-                        else if (mm.Contains("MB")) dup += (long)(n * 1024 * 1024);
-                        else if (mm.Contains("KB")) dup += (long)(n * 1024);
+                        string numberText = sizeText.Replace("GB", "").Replace("MB", "").Replace("KB", "").Replace("B", "").Trim();
+                        double.TryParse(numberText, out n);
+                        if (sizeText.Contains("GB")) dup += (long)(n * 1024 * 1024 * 1024);
+                        else if (sizeText.Contains("MB")) dup += (long)(n * 1024 * 1024);
+                        else if (sizeText.Contains("KB")) dup += (long)(n * 1024);
                         else dup += (long)n;
                     }
                     catch { }

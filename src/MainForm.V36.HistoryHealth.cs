@@ -21,13 +21,13 @@ namespace TyranoTagScanner
             CountIssuesV36(ref invalid, ref audio, ref stat);
             var total = invalid + audio + stat;
 
-            int firstTotal = -1;
+            int previousTotal = -1;
             int latestTotal = -1;
-            LatestHistoryTotalV37(ref firstTotal, ref latestTotal);
+            LatestHistoryTotalV37(ref previousTotal, ref latestTotal);
             string trend;
-            if (firstTotal >= 0 && latestTotal >= 0)
+            if (previousTotal >= 0 && latestTotal >= 0)
             {
-                int diff = latestTotal - firstTotal;
+                int diff = latestTotal - previousTotal;
                 trend = diff == 0 ? "±0" : (diff > 0 ? "+" + diff : diff.ToString());
             }
             else
@@ -76,7 +76,7 @@ namespace TyranoTagScanner
             string health;
             if (total == 0 && newCount == 0) health = "CLEAN";
             else if (newCount > 0) health = "REGRESSION";
-            else if (firstTotal >= 0 && latestTotal < firstTotal) health = "IMPROVING";
+            else if (previousTotal >= 0 && latestTotal < previousTotal) health = "IMPROVING";
             else health = "ATTENTION";
             var detail = health == "CLEAN" ? "確定問題・新規差分なし" :
                 health == "REGRESSION" ? "基準保存後に新規差分あり" :
@@ -152,14 +152,14 @@ namespace TyranoTagScanner
                     "新規リグレッションは検出されていません。");
             }
 
-            if (firstTotal >= 0 && latestTotal > firstTotal)
+            if (previousTotal >= 0 && latestTotal > previousTotal)
             {
-                AddHealthRowV37("B", "解析履歴", "前回 " + firstTotal + " → 今回 " + latestTotal,
+                AddHealthRowV37("B", "解析履歴", "前回 " + previousTotal + " → 今回 " + latestTotal,
                     "問題数が増えています。「解析履歴」と「差分監査」を確認してください。");
             }
-            else if (firstTotal >= 0 && latestTotal < firstTotal)
+            else if (previousTotal >= 0 && latestTotal < previousTotal)
             {
-                AddHealthRowV37("-", "解析履歴", "前回 " + firstTotal + " → 今回 " + latestTotal,
+                AddHealthRowV37("-", "解析履歴", "前回 " + previousTotal + " → 今回 " + latestTotal,
                     "問題数は改善しています。");
             }
             else

@@ -291,16 +291,16 @@ namespace TyranoTagScanner
 
                 bool hasBaseline = File.Exists(BaselinePathV43());
                 bool shipChecked = ShipAllCheckedV49();
-                string state2 = "CHECK";
-                if (problems > 0) state2 = "BLOCKED";
-                else if (hasBaseline && shipChecked) state2 = "READY";
+                string auditState = "CHECK";
+                if (problems > 0) auditState = "BLOCKED";
+                else if (hasBaseline && shipChecked) auditState = "READY";
 
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("{");
                 sb.AppendLine("  \"format\": \"TyranoTagScanner Audit Snapshot V60\",");
                 sb.AppendLine("  \"created_at\": \"" + JsonEscapeV50(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "\",");
                 sb.AppendLine("  \"project\": \"" + JsonEscapeV50(txtRoot.Text) + "\",");
-                sb.AppendLine("  \"audit_state\": \"" + state2 + "\",");
+                sb.AppendLine("  \"audit_state\": \"" + auditState + "\",");
                 sb.AppendLine("  \"issues_total\": " + problems + ",");
                 sb.AppendLine("  \"issues_todo\": " + todo + ",");
                 sb.AppendLine("  \"issues_fixed\": " + fixedCount + ",");

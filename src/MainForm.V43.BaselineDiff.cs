@@ -26,10 +26,10 @@ namespace TyranoTagScanner
                 if (row.IsNewRow) continue;
                 string key = System.Convert.ToString(row.Cells[6].Value);
                 if (string.IsNullOrWhiteSpace(key)) continue;
-                string level = System.Convert.ToString(row.Cells[0].Value).Replace(",", " ");
-                string detail = System.Convert.ToString(row.Cells[1].Value).Replace(",", " ");
-                string next = System.Convert.ToString(row.Cells[2].Value).Replace(",", " ");
-                sb.AppendFormat("{0},{1},{2},{3}\r\n", key, level, detail, next);
+                string kind = System.Convert.ToString(row.Cells[0].Value).Replace(",", " ");
+                string location = System.Convert.ToString(row.Cells[1].Value).Replace(",", " ");
+                string detail = System.Convert.ToString(row.Cells[2].Value).Replace(",", " ");
+                sb.AppendFormat("{0},{1},{2},{3}\r\n", key, kind, location, detail);
             }
 
             try

@@ -31,22 +31,22 @@ namespace TyranoTagScanner
                 foreach (System.Windows.Forms.DataGridViewRow row in gridProblems.Rows)
                 {
                     if (row.IsNewRow) continue;
-                    string state = System.Convert.ToString(row.Cells[6].Value);
-                    if (string.IsNullOrWhiteSpace(state)) continue;
+                    string id = System.Convert.ToString(row.Cells[6].Value);
+                    if (string.IsNullOrWhiteSpace(id)) continue;
                     string firstSeen = now;
                     int seen = 1;
                     int recur = 0;
-                    if (map.ContainsKey(state))
+                    if (map.ContainsKey(id))
                     {
-                        string[] old = map[state];
+                        string[] old = map[id];
                         firstSeen = old[1];
                         int.TryParse(old[3], out seen);
                         seen++;
                         int.TryParse(old[4], out recur);
                     }
                     if (System.Convert.ToString(row.Cells[5].Value) == "再発") recur++;
-                    sb.AppendFormat("{0},{1},{2},{3},{4}\r\n", state, firstSeen, now, seen, recur);
-                    map.Remove(state);
+                    sb.AppendFormat("{0},{1},{2},{3},{4}\r\n", id, firstSeen, now, seen, recur);
+                    map.Remove(id);
                 }
                 // 今回検出されなかった項目も履歴に残す（再検出時に初回日時・回数を引き継ぐ）
                 foreach (string[] old in map.Values) sb.Append(string.Join(",", old)).Append("\r\n");
