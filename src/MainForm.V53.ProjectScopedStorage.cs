@@ -2,7 +2,7 @@ namespace TyranoTagScanner
 {
     public partial class MainForm
     {
-        // V53-1: Local state files become project-scoped to prevent baseline/snapshot crossover.
+        // V53: Local state files become project-scoped to prevent baseline/snapshot crossover.
         // The key is derived from the selected project root, not merely the application name.
         private string ProjectStateKeyV53()
         {

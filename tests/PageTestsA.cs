@@ -33,7 +33,7 @@ namespace TyranoTagScanner.Tests
 
         static void Choose(FormHarness h, string combo, string item) { h.Get<ComboBox>(combo).SelectedItem = item; }
 
-        [Fact] // J3: past the confirmation, only unreferenced audio under bgm/ and sound/ goes, listed in the report
+        [Fact] // past the confirmation, only unreferenced audio under bgm/ and sound/ goes, listed in the report
         public void DeleteUnusedRemovesUnreferencedAudioAndListsIt()
         {
             FormHarness.Run(h =>
@@ -64,7 +64,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        [Fact] // J4: others/x.ks is scanned only with chkScanAll
+        [Fact] // others/x.ks is scanned only with chkScanAll
         public void ScanAllAddsKsOutsideScenario()
         {
             FormHarness.Run(h =>
@@ -81,7 +81,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        [Fact] // J5 + J6: filter, search, clear, audit bar, double-click path, copies, shell paths
+        [Fact] // filter, search, clear, audit bar, double-click path, copies, shell paths
         public void ProblemListFiltersCopiesAndOpens()
         {
             FormHarness.Run(h =>
@@ -128,7 +128,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        [Fact] // J11, J13, J15: every reference and its state, with the filters
+        [Fact] // every reference and its state, with the filters
         public void ReferencePagesListEveryReferenceAndFilter()
         {
             FormHarness.Run(h =>
@@ -161,7 +161,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        [Fact] // J12, J14, J16, J17: every file and its judgement, with the filters and the copy
+        [Fact] // every file and its judgement, with the filters and the copy
         public void FilePagesJudgeEveryFileAndFilter()
         {
             FormHarness.Run(h =>

@@ -51,7 +51,7 @@ namespace TyranoTagScanner.Tests
 
         static IEnumerable<string> Sorted(IEnumerable<string> items) { return items.OrderBy(x => x, StringComparer.Ordinal); }
 
-        // J7, J8: issue states and memos over a re-scan; lifecycle, IDs, resolved log, QA ledger, trend.
+        // issue states and memos over a re-scan; lifecycle, IDs, resolved log, QA ledger, trend.
         [Fact]
         public void IssueWorkflowPersistsAndRescanFeedsLifecycleQaLedgerAndTrend()
         {
@@ -111,7 +111,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J9, J10, J23, J24: both baselines, history and health after a re-scan (one fixed, two added).
+        // both baselines, history and health after a re-scan (one fixed, two added).
         [Fact]
         public void BaselinesHistoryAndHealthFollowARescan()
         {
@@ -139,7 +139,7 @@ namespace TyranoTagScanner.Tests
                 h.Get<DataGridView>("gridRegressionV35").Rows.Clear();
                 h.Click("btnCompareBaselineV35");
                 Assert.Equal(6, h.Rows("gridRegressionV35", false).Count);
-                // J10, J21, J22: a problem row opens <root>/scenario/<file>, which the shell under Mono refuses
+                // a problem row opens <root>/scenario/<file>, which the shell under Mono refuses
                 foreach (string grid in new[] { "gridRegressionV35", "gridActionPlanV33", "gridReleaseGateV34" })
                     Assert.Equal("ファイルを開けません;", h.Closing(() => DoubleClick(h.Get<DataGridView>(grid), 0)));
 
@@ -183,7 +183,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J18–J22: storage, large files, duplicates, optimisation, action plan, release gate.
+        // storage, large files, duplicates, optimisation, action plan, release gate.
         [Fact]
         public void AssetAuditsOptimisationActionPlanAndReleaseGate()
         {

@@ -34,7 +34,7 @@ namespace TyranoTagScanner.Tests
 
         static string[] Col(FormHarness h, string grid, int c) { return h.Rows(grid).Select(r => r[c]).ToArray(); }
 
-        // J25: home labels per state, 次へ進む per step, 次の未対応へ, page buttons, state folder.
+        // home labels per state, 次へ進む per step, 次の未対応へ, page buttons, state folder.
         [Fact]
         public void HomeFollowsTheWorkflowAndItsButtonsSelectTheNextPage()
         {
@@ -92,7 +92,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J28: the four gates and verdict from BLOCKED to READY, 次へ進む, 状態をコピー, and the fix sprint.
+        // the four gates and verdict from BLOCKED to READY, 次へ進む, 状態をコピー, and the fix sprint.
         [Fact]
         public void ReleaseCenterGatesAndFixSprintWalkTheOpenProblems()
         {
@@ -142,7 +142,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J29: repair grid, 修正済みにする, 未完了のみ, and 解消/残存 after fixing one problem and re-scanning.
+        // repair grid, 修正済みにする, 未完了のみ, and 解消/残存 after fixing one problem and re-scanning.
         [Fact]
         public void RepairSessionMarksDoneAndReconcileSeesTheFixAfterRescan()
         {
@@ -173,7 +173,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J30: 封印 writes the seal and RC-001; 検証 follows the state; certificate precondition; archive list over a dated folder.
+        // 封印 writes the seal and RC-001; 検証 follows the state; certificate precondition; archive list over a dated folder.
         [Fact]
         public void RcSealLedgerVerifyAndArchiveList()
         {
@@ -217,7 +217,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J31: start guide, release prep and public RC checklists before and after a scan; 解析を始める selects home.
+        // start guide, release prep and public RC checklists before and after a scan; 解析を始める selects home.
         [Fact]
         public void StartGuideReleasePrepAndPublicRcChecklists()
         {
@@ -251,7 +251,7 @@ namespace TyranoTagScanner.Tests
             });
         }
 
-        // J32: the 使い方 page lists the steps in order and explains ■ □ ◆.
+        // the 使い方 page lists the steps in order and explains ■ □ ◆.
         [Fact]
         public void GuidePageListsTheStepsAndSymbols()
         {
